@@ -1,0 +1,9 @@
+namespace VelvaRix.App.Models
+{
+    public class ConnectionStateChangedEventArgs
+    {
+        public bool IsConnect { get; set; }
+
+        public bool IsConnecting { get; set; }
+    }
+}

@@ -1,0 +1,134 @@
+using VelvaRix.App.Helpers;
+using VelvaRix.App.Services;
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace VelvaRix.App.Service
+{
+    public class OpenVpnService : BaseVpnService
+    {
+        public override async Task<bool> Connect(string configFile, string userName, string password, string serverName
+            , string protocol)
+        {
+
+
+            IsConnect = false;
+
+            IsConnecting = true;
+
+            this.ServerValue = serverName;
+
+            this.ProtocolValue = protocol;
+
+            this.ProtocolValue = "openvpn";
+
+            try
+            {
+
+                var AuthFileValue = System.IO.Path.Combine(Tools.AppDirectory, "Assest\\OpenVpn\\auth.txt");
+
+
+                var OpenVpnFileValue = System.IO.Path.Combine(Tools.AppDirectory, @"Assest\OpenVpn\profile.ovpn");
+
+
+
+                System.IO.File.WriteAllText(AuthFileValue, userName + "\n" + password);
+
+                System.IO.File.WriteAllText(OpenVpnFileValue, configFile);
+
+
+
+                string command = System.IO.Path.Combine(Tools.AppDirectory, @"Assest\OpenVpn\openvpn.exe");
+
+                Process _openvpnProcess = new Process
+                {
+                    StartInfo = new ProcessStartInfo
+                    {
+                        FileName = command,
+                        Arguments = $"--connect-retry-max 10 --config \"{OpenVpnFileValue}\" --auth-user-pass \"{AuthFileValue}\"",
+                        RedirectStandardInput = true,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true,
+                        UseShellExecute = false,
+                        CreateNoWindow = true
+                    }
+                };
+
+                Tools.Log("OPENVPN START");
+                Tools.Log("Executable: " + _openvpnProcess.StartInfo.FileName);
+                Tools.Log("Arguments: " + _openvpnProcess.StartInfo.Arguments);
+
+
+                _openvpnProcess.OutputDataReceived += (sender, eventArgs) =>
+                {
+                    if (!string.IsNullOrEmpty(eventArgs.Data))
+                    {
+                        Tools.Log("\n" + eventArgs.Data);
+
+                        Console.WriteLine("\n" + eventArgs.Data);
+
+                        if (eventArgs.Data.Contains("PUSH: Received control message") || eventArgs.Data.Contains("TEST ROUTES")
+                        || (eventArgs.Data.Contains("Sequence")))
+                        {
+                            Tools.Log("CONNECTED");
+
+                            IsConnect = true;
+                        };
+
+
+                        if (eventArgs.Data.Contains("auth-failure") || eventArgs.Data.Contains("AUTH_FAILED"))
+                        {
+                            IsConnect = false;
+
+                            Tools.Log("ERROR: Authentication failed");
+
+                            Tools.MessageBox("خطا در احراز هویت!");
+                        };
+                        if (eventArgs.Data.Contains("There are no TAP-Windows") || 
+                            eventArgs.Data.Contains("All tap-windows6 adapters") || 
+                            eventArgs.Data.Contains("Exiting due to fatal error"))
+                        {
+                            IsConnect = false;
+                            Tools.Log("OPENVPN ERROR: TAP IS NOT INSTALLED");
+                            Tools.InstallTapDriver(true);
+                        };
+                    }
+                };
+                _openvpnProcess.ErrorDataReceived += (sender, args) =>
+                {
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        if (!string.IsNullOrWhiteSpace(args.Data))
+                        {
+                            Tools.Log("OPENVPN ERROR: " + args.Data);
+                        }
+                    });
+                };
+                _openvpnProcess.Start();
+
+                _openvpnProcess.BeginOutputReadLine();
+
+                _openvpnProcess.BeginErrorReadLine();
+
+                ProcessId = _openvpnProcess.Id;
+
+                var exitedInTime = await Task.Run(() => _openvpnProcess.WaitForExit(5000));
+
+
+            }
+            catch (Exception ex)
+            {
+                ProcessId = 0;
+
+                Tools.Log("OPENVPN EXCEPTION: " + ex.Message);
+
+                IsConnect = false;
+            }
+
+
+            return IsConnect;
+        }
+    }
+}
