@@ -170,7 +170,7 @@ namespace VelvaRix.App.Helpers
 
             if (key != null)
             {
-                var username = key.GetValue("Username")?.ToString();
+                var username = key.GetValue("UserName")?.ToString();
                 string encryptedPassword = key.GetValue("Password")?.ToString();
                 key.Close();
 
@@ -230,7 +230,7 @@ namespace VelvaRix.App.Helpers
         #endregion
 
         #region HttpProxy
-        public static void SetProxy(string serverAddress, int port, int status)
+        public static void SetProxy(string serverAddress, int port, int status = 1)
         {
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", true))
             {

@@ -32,7 +32,7 @@ namespace VelvaRix.App.Services
             _client.DefaultRequestHeaders.AcceptCharset.Add(new StringWithQualityHeaderValue("UTF-8"));
 
             retryPolicy = Policy.Handle<HttpRequestException>()
-                .OrResult(r => !r.IsSuccessStatusCode)
+                .OrResult<HttpResponseMessage>(r => !r.IsSuccessStatusCode)
                 .WaitAndRetryForeverAsync(i => TimeSpan.FromSeconds(5));
 
         }
@@ -49,7 +49,7 @@ namespace VelvaRix.App.Services
 
             return url;
         }
-        public async Task<ResponseModel<T>> GetAsync<T>(string action, Dictionary<string, string> parameters) where T : class
+        public async Task<ResponseModel<T>> GetAsync<T>(string action, Dictionary<string, string> parameters = null) where T : class
         {
             try
             {
