@@ -18,7 +18,7 @@ namespace VelvaRix.App.Services
     {
         AsyncRetryPolicy<HttpResponseMessage> retryPolicy;
         private readonly HttpClient _client = new HttpClient();
-        string baseUrl = "https://api.vpn-panel.example/api.php";
+        string baseUrl = Environment.GetEnvironmentVariable("VELVARIX_API_URL") ?? "https://api.vpn-panel.example/api.php";
 
         string privateKey = "YOUR_API_KEY";
 

@@ -1,29 +1,13 @@
-using System;
-using System.Security.Cryptography;
-using System.Text;
 using Newtonsoft.Json;
 using VelvaRix.App.Helpers;
 using VelvaRix.App.Models;
 using Xunit;
+using static VelvaRix.ApiServer.Program;
 
 namespace VelvaRix.App.Tests;
 
 public class SettingsTests
 {
-    /// <summary>
-    /// The panel's encryption as Tools.CryptoHandler.DecryptThis reads it: AES-128-CBC with the
-    /// placeholder key and IV, base64, then the hex of that text.
-    /// </summary>
-    private static string Encrypt(string plain)
-    {
-        using var aes = Aes.Create();
-        aes.Key = Encoding.UTF8.GetBytes("YOUR_16_CHAR_KEY");
-        aes.IV = Encoding.UTF8.GetBytes("YOUR_16_CHAR_IV!");
-        var bytes = Encoding.UTF8.GetBytes(plain);
-        var base64 = Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(bytes, 0, bytes.Length));
-        return BitConverter.ToString(Encoding.UTF8.GetBytes(base64)).Replace("-", "");
-    }
-
     [Fact]
     public void Settings_and_files_decrypt_their_protected_fields()
     {
