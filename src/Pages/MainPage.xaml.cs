@@ -279,8 +279,8 @@ namespace VelvaRix.App.Pages
 
                 BaseVpnService? vpn = null;
                 // Every case subscribes before calling Connect, so any state change Connect raises
-                // reaches this page. ikev2 and l2tp share PptpL2tpService and differ only in the
-                // protocol string passed to Connect. An unknown protocol leaves vpn null and
+                // reaches this page. ikev2, l2tp and pptp share PptpL2tpService and differ only in
+                // the protocol string passed to Connect. An unknown protocol leaves vpn null and
                 // nothing connects.
                 switch (vpnProtocol)
                 {
@@ -304,6 +304,7 @@ namespace VelvaRix.App.Pages
                         vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
                         vpn.Connect(vpnfile, username, password, serverUserName, vpnProtocol);
                         break;
+                    case "pptp":
                     case "l2tp":
                         vpn = new PptpL2tpService();
                         vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;

@@ -141,7 +141,7 @@ namespace VelvaRix.App.Services
                     Proxy = false;
                 }
 
-                if (ProtocolValue == "pptp" || ProtocolValue == "l2tp")
+                if (ProtocolValue == "pptp" || ProtocolValue == "l2tp" || ProtocolValue == "ikev2")
                 {
                     Tools.Log("Disconnecting RAS VPN...");
                     Console.WriteLine("Disconnecting RAS VPN...");

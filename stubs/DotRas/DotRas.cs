@@ -186,7 +186,7 @@ namespace DotRas
         public event EventHandler<DialCompletedEventArgs> DialCompleted;
 
         /// <summary>
-        /// The dial takes about a tenth of a second, so that DialAsyncCancel can still end it.
+        /// The dial takes half a second, so that DialAsyncCancel can still end it.
         /// </summary>
         public RasHandle DialAsync()
         {
@@ -202,7 +202,7 @@ namespace DotRas
                 StateChanged?.Invoke(this, new StateChangedEventArgs { State = RasConnectionState.OpenPort });
                 if (entry == null)
                     result.Error = new InvalidOperationException("The phone book has no entry named " + EntryName + ".");
-                else if (_cancel.Wait(100))
+                else if (_cancel.Wait(500))
                     result.Cancelled = true;
                 else
                 {
