@@ -71,6 +71,23 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
         return await Task.WhenAny(task, Task.Delay(milliseconds)) == task;
     }
 
+    /// <summary>
+    /// Connects a new PptpL2tpService as MainPage does; the task completes once it reports IsConnect.
+    /// </summary>
+    private static async Task<(PptpL2tpService Vpn, Task Connected)> ConnectRas(string protocol)
+    {
+        var vpn = new PptpL2tpService();
+        var connected = new TaskCompletionSource<bool>();
+        vpn.ConnectionStateChanged += (sender, e) => { if (e.IsConnect) connected.TrySetResult(true); };
+        await vpn.Connect("nl2.vpn.example:velvarix-psk", "ali", "pw", "Rotterdam", protocol);
+        return (vpn, connected.Task);
+    }
+
+    private bool PanelGot(string text)
+    {
+        lock (_panel.Queries) return _panel.Queries.Any(q => q.Contains(text));
+    }
+
     [Fact]
     public async Task V2ray_points_the_proxy_at_the_core_and_disconnect_ends_both()
     {
@@ -98,10 +115,9 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
 
         Assert.True(core.WaitForExit(5000));
         Assert.Equal(0, Proxy("ProxyEnable"));
-        for (var i = 0; i < 50 && !_panel.Queries.Any(q => q.Contains("ACTION=USEDPROTOCOL")); i++)
+        for (var i = 0; i < 50 && !PanelGot("ACTION=USEDPROTOCOL"); i++)
             await Task.Delay(100);
-        lock (_panel.Queries)
-            Assert.Contains(_panel.Queries, q => q.Contains("ACTION=USEDPROTOCOL&protocol=v2ray&server=New York"));
+        Assert.True(PanelGot("ACTION=USEDPROTOCOL&protocol=v2ray&server=New York"));
     }
 
     [Theory]
@@ -111,13 +127,9 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
     {
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var vpn = new PptpL2tpService();
-            var connected = new TaskCompletionSource<bool>();
-            vpn.ConnectionStateChanged += (sender, e) => { if (e.IsConnect) connected.TrySetResult(true); };
+            var (vpn, connected) = await ConnectRas(protocol);
 
-            await vpn.Connect("nl2.vpn.example:velvarix-psk", "ali", "pw", "Rotterdam", protocol);
-
-            Assert.True(await Within(connected.Task, 5000), $"attempt {attempt + 1} did not connect");
+            Assert.True(await Within(connected, 5000), $"attempt {attempt + 1} did not connect");
             Assert.Equal("nl2.vpn.example", vpn.ServerIp);
             Assert.Equal("velvarix-psk", vpn.PreSharedKey);
             vpn.Disconnect();
@@ -127,19 +139,12 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
     [Fact]
     public async Task Cancelling_a_ras_dial_ends_it_unconnected_and_frees_the_entry()
     {
-        var vpn = new PptpL2tpService();
-        var connected = new TaskCompletionSource<bool>();
-        vpn.ConnectionStateChanged += (sender, e) => { if (e.IsConnect) connected.TrySetResult(true); };
-
-        await vpn.Connect("nl2.vpn.example:velvarix-psk", "ali", "pw", "Rotterdam", "l2tp");
+        var (vpn, connected) = await ConnectRas("l2tp");
         vpn.Disconnect();
 
-        Assert.False(await Within(connected.Task, 1500));
-        var next = new PptpL2tpService();
-        var nextConnected = new TaskCompletionSource<bool>();
-        next.ConnectionStateChanged += (sender, e) => { if (e.IsConnect) nextConnected.TrySetResult(true); };
-        await next.Connect("nl2.vpn.example:velvarix-psk", "ali", "pw", "Rotterdam", "l2tp");
-        Assert.True(await Within(nextConnected.Task, 5000));
+        Assert.False(await Within(connected, 1500));
+        var (next, nextConnected) = await ConnectRas("l2tp");
+        Assert.True(await Within(nextConnected, 5000));
         next.Disconnect();
     }
 }
