@@ -24,10 +24,10 @@ namespace VelvaRix.App.Service
 
             this.ProtocolValue = "openvpn";
 
+            var AuthFileValue = System.IO.Path.Combine(Tools.AppDirectory, "Assest\\OpenVpn\\auth.txt");
+
             try
             {
-
-                var AuthFileValue = System.IO.Path.Combine(Tools.AppDirectory, "Assest\\OpenVpn\\auth.txt");
 
 
                 var OpenVpnFileValue = System.IO.Path.Combine(Tools.AppDirectory, @"Assest\OpenVpn\profile.ovpn");
@@ -87,8 +87,7 @@ namespace VelvaRix.App.Service
                             Tools.MessageBox("خطا در احراز هویت!");
                         };
                         if (eventArgs.Data.Contains("There are no TAP-Windows") || 
-                            eventArgs.Data.Contains("All tap-windows6 adapters") || 
-                            eventArgs.Data.Contains("Exiting due to fatal error"))
+                            eventArgs.Data.Contains("All tap-windows6 adapters"))
                         {
                             IsConnect = false;
                             Tools.Log("OPENVPN ERROR: TAP IS NOT INSTALLED");
@@ -114,7 +113,12 @@ namespace VelvaRix.App.Service
 
                 ProcessId = _openvpnProcess.Id;
 
-                var exitedInTime = await Task.Run(() => _openvpnProcess.WaitForExit(5000));
+                // Waits until OpenVPN reports the connection, or ends and all its output is read.
+                await Task.Run(() =>
+                {
+                    while (!IsConnect && !_openvpnProcess.WaitForExit(500)) { }
+                    if (!IsConnect) _openvpnProcess.WaitForExit();
+                });
 
 
             }
@@ -127,6 +131,8 @@ namespace VelvaRix.App.Service
                 IsConnect = false;
             }
 
+            // OpenVPN has read the credentials by now, or never will: they don't stay on disk.
+            if (System.IO.File.Exists(AuthFileValue)) System.IO.File.Delete(AuthFileValue);
 
             return IsConnect;
         }

@@ -33,7 +33,7 @@ namespace VelvaRix.App.Services
 
             retryPolicy = Policy.Handle<HttpRequestException>()
                 .OrResult<HttpResponseMessage>(r => !r.IsSuccessStatusCode)
-                .WaitAndRetryForeverAsync(i => TimeSpan.FromSeconds(5));
+                .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(5), (outcome, delay) => outcome.Result?.Dispose());
 
         }
         public void UpdatePM()

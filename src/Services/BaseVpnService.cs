@@ -112,6 +112,7 @@ namespace VelvaRix.App.Services
                         Tools.Log("Error during process termination: " + ex.Message);
                         Console.WriteLine("Error during process termination: " + ex.Message);
                     }
+                    ProcessId = 0;
                 }
                 if (ProxyId > 0)
                 {
@@ -131,6 +132,7 @@ namespace VelvaRix.App.Services
                         Tools.Log("Error during process termination: " + ex.Message);
                         Console.WriteLine("Error during process termination: " + ex.Message);
                     }
+                    ProxyId = 0;
                 }
 
                 if (Proxy)
@@ -174,12 +176,13 @@ namespace VelvaRix.App.Services
         }
         private void DisconnectStunnel(string target)
         {
-            var process = Process.Start(new ProcessStartInfo("cmdkey.exe")
+            using (var process = Process.Start(new ProcessStartInfo("cmdkey.exe")
             {
                 Arguments = "/delete:\"" + (target ?? string.Empty).Replace("\"", string.Empty) + "\"",
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-            });   // Delete
+            }))   // Delete
+                process.StandardOutput.ReadToEnd();
             Tools.RunCommand("ipconfig", "/renew");
         }
 

@@ -54,17 +54,11 @@ namespace VelvaRix.App.Services
                     {
                         IsConnect = true;
                     }
-                    if (args.Data.Contains("Server certificate verify failed: signer not found"))
-                    {
-                        OpenConnectProcess.StandardInput.WriteLine("yes");
-                    }
-                    if ((args.Data.Contains("Enter 'yes' to accept, 'no' to abort")))
-                    {
-                        OpenConnectProcess.StandardInput.WriteLine("yes");
-                    }
+                    // A server certificate that can't be verified is refused: the accept prompt that
+                    // follows gets one "no".
                     if ((args.Data.Contains("Server certificate verify failed")))
                     {
-                        OpenConnectProcess.StandardInput.WriteLine("yes");
+                        OpenConnectProcess.StandardInput.WriteLine("no");
                     }
                 };
 
@@ -126,7 +120,12 @@ namespace VelvaRix.App.Services
                 
                 ProcessId = OpenConnectProcess.Id;
 
-                await Task.Run(() => OpenConnectProcess.WaitForExit(5000));
+                // Waits until OpenConnect reports the tunnel, or ends and all its output is read.
+                await Task.Run(() =>
+                {
+                    while (!IsConnect && !OpenConnectProcess.WaitForExit(500)) { }
+                    if (!IsConnect) OpenConnectProcess.WaitForExit();
+                });
                 
                 return IsConnect;
             }

@@ -56,7 +56,9 @@ namespace VelvaRix.App.Services
 
             try
             {                
+                _dialer?.Dispose();
                 _dialer = new RasDialer();
+                var dialed = new TaskCompletionSource<bool>();
                 using (var book = new RasPhoneBook())
                 {
                     Console.WriteLine("Opening PhoneBook...");
@@ -65,6 +67,7 @@ namespace VelvaRix.App.Services
                     if (book.Entries.Contains(_adapterName))
                     {
                         kill();
+                        IsConnecting = false;
                         return false;
                     }
 
@@ -96,7 +99,7 @@ namespace VelvaRix.App.Services
                     entry.Options.ShowDialingProgress = false;
                     entry.Options.PromoteAlternates = false;
                     entry.Options.DoNotNegotiateMultilink = false;
-                    entry.EncryptionType = RasEncryptionType.Optional;
+                    entry.EncryptionType = RasEncryptionType.Require;
 
 
                     if (VpnProtocol.Equals("L2TP", StringComparison.OrdinalIgnoreCase))
@@ -151,6 +154,7 @@ namespace VelvaRix.App.Services
                             kill();
                             IsConnecting = false;
                         }
+                        dialed.TrySetResult(true);
                     };
 
                     Console.WriteLine("Starting async dial...");
@@ -161,10 +165,14 @@ namespace VelvaRix.App.Services
                 Handle = _handle;
                 Dialer = _dialer;
                 AdapterName = _adapterName;
+                // Connect returns once the dial has ended, with its outcome.
+                await dialed.Task;
 
             }catch (Exception ex)
             {
                 Console.WriteLine("Exception in Connect(): " + ex.ToString());
+                kill();
+                IsConnecting = false;
             }
             return IsConnect;
 

@@ -50,6 +50,7 @@ public class V2rayService : BaseVpnService
             // The proxy is set before the core starts, so for a moment it points at a port nothing
             // is listening on yet.
             Tools.SetProxy("127.0.0.1:", _port);
+            Proxy = true;
 
             // The config path is quoted so spaces in AppDirectory survive. Redirecting the streams
             // requires UseShellExecute to be false.
@@ -99,7 +100,6 @@ public class V2rayService : BaseVpnService
             p.BeginErrorReadLine();
 
             ProcessId = p.Id;
-            Proxy = true;
 
            
             // Both calls pass a null handle and no buffer, and they run only after the proxy
@@ -112,9 +112,14 @@ public class V2rayService : BaseVpnService
         }
         catch (Exception ex)
         {
-            // After logging, control falls through to the lines below, so IsConnect becomes true
-            // and true is returned in every case.
             Tools.Log("Exception Error: " + ex.Message);
+            // A core that never started leaves nothing to connect through: what was begun is
+            // ended, the proxy included, and no connection is reported.
+            if (ProcessId == 0)
+            {
+                Disconnect();
+                return false;
+            }
         }
 
         IsConnect = true;
@@ -173,9 +178,9 @@ public class V2rayService : BaseVpnService
             // FirstOrDefault yields 0 when no time is positive.
             return responseTimes.Where(x => x > 0).OrderBy(x => x).FirstOrDefault();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            Tools.Log("\n\"Error Meassure Ping: \" + ex.Message");
+            Tools.Log("\nError Meassure Ping: " + ex.Message);
             return -1;
         }
     }

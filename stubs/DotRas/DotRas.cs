@@ -21,7 +21,7 @@ namespace DotRas
 
     public enum RasDeviceType { Vpn }
 
-    public enum RasEncryptionType { Optional }
+    public enum RasEncryptionType { Require }
 
     public enum RasPreSharedKey { Client }
 
@@ -172,7 +172,7 @@ namespace DotRas
         public bool Connected { get; internal set; }
     }
 
-    public class RasDialer
+    public class RasDialer : IDisposable
     {
         private readonly ManualResetEventSlim _cancel = new ManualResetEventSlim();
         private volatile bool _busy;
@@ -219,6 +219,11 @@ namespace DotRas
         public void DialAsyncCancel()
         {
             _cancel.Set();
+        }
+
+        public void Dispose()
+        {
+            _cancel.Dispose();
         }
     }
 }

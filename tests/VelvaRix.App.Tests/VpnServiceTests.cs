@@ -72,15 +72,15 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
     }
 
     /// <summary>
-    /// Connects a new PptpL2tpService as MainPage does; the task completes once it reports IsConnect.
+    /// Connects a new PptpL2tpService as MainPage does: Connecting is Connect's own task, Connected
+    /// completes once the service reports IsConnect.
     /// </summary>
-    private static async Task<(PptpL2tpService Vpn, Task Connected)> ConnectRas(string protocol)
+    private static (PptpL2tpService Vpn, Task<bool> Connecting, Task Connected) ConnectRas(string protocol)
     {
         var vpn = new PptpL2tpService();
         var connected = new TaskCompletionSource<bool>();
         vpn.ConnectionStateChanged += (sender, e) => { if (e.IsConnect) connected.TrySetResult(true); };
-        await vpn.Connect("nl2.vpn.example:velvarix-psk", "ali", "pw", "Rotterdam", protocol);
-        return (vpn, connected.Task);
+        return (vpn, vpn.Connect("nl2.vpn.example:velvarix-psk", "ali", "pw", "Rotterdam", protocol), connected.Task);
     }
 
     private bool PanelGot(string text)
@@ -127,9 +127,10 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
     {
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var (vpn, connected) = await ConnectRas(protocol);
+            var (vpn, connecting, connected) = ConnectRas(protocol);
 
-            Assert.True(await Within(connected, 5000), $"attempt {attempt + 1} did not connect");
+            Assert.True(await Within(connecting, 5000) && connecting.Result, $"attempt {attempt + 1} did not connect");
+            Assert.True(connected.IsCompleted);
             Assert.Equal("nl2.vpn.example", vpn.ServerIp);
             Assert.Equal("velvarix-psk", vpn.PreSharedKey);
             vpn.Disconnect();
@@ -139,12 +140,37 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
     [Fact]
     public async Task Cancelling_a_ras_dial_ends_it_unconnected_and_frees_the_entry()
     {
-        var (vpn, connected) = await ConnectRas("l2tp");
+        var (vpn, connecting, connected) = ConnectRas("l2tp");
         vpn.Disconnect();
 
         Assert.False(await Within(connected, 1500));
-        var (next, nextConnected) = await ConnectRas("l2tp");
-        Assert.True(await Within(nextConnected, 5000));
+        Assert.False(await connecting);
+        var (next, nextConnecting, _) = ConnectRas("l2tp");
+        Assert.True(await Within(nextConnecting, 5000) && nextConnecting.Result);
         next.Disconnect();
+    }
+
+    [Fact]
+    public async Task V2ray_with_a_config_it_cannot_read_does_not_report_a_connection()
+    {
+        var vpn = new V2rayService();
+
+        Assert.False(await vpn.Connect("not json", "ali", "pw", "New York", "v2ray"));
+        Assert.False(vpn.IsConnect);
+        Assert.False(vpn.IsConnecting);
+    }
+
+    [Fact]
+    public async Task A_request_to_a_panel_that_does_not_answer_ends_in_an_error()
+    {
+        var panel = Environment.GetEnvironmentVariable("VELVARIX_API_URL");
+        Environment.SetEnvironmentVariable("VELVARIX_API_URL", $"http://127.0.0.1:{Tools.FindOpenPort()}/api.php");
+        var api = new ApiService();
+        Environment.SetEnvironmentVariable("VELVARIX_API_URL", panel);
+
+        var request = api.GetAsync<ServerResponse>("GETAPPDETAILS&os=windows");
+
+        Assert.True(await Within(request, 30000), "the request was still retrying after 30 s");
+        Assert.False(request.Result.IsSuccess);
     }
 }
