@@ -96,9 +96,11 @@ public class ccExpander : Expander
             // flag-of-United-Kingdom.png.
             var header = new ccHeaderExpander
             {
-                CountryImage = new BitmapImage(new Uri($"pack://application:,,,/Resources/countries/flag-of-{server}.png")),
                 IsChecked = false
         };
+            // A country with no flag keeps its group and servers, shown without the flag.
+            try { header.CountryImage = new BitmapImage(new Uri($"pack://application:,,,/Resources/countries/flag-of-{server}.png")); }
+            catch (System.IO.IOException) { }
 
             // The header text keeps the raw key; the formatted name is used only for the image
             // path.
@@ -110,7 +112,7 @@ public class ccExpander : Expander
                 var expanderItem = new ExpanderItem();
                 expanderItem.Click += Item_Click;
                 expanderItem.City = item.ServerName;
-                expanderItem.Country = item.ServerName;
+                expanderItem.Country = servers.Key;
                 // Tag points back to the owning group, so a click handler can reach it from the
                 // sender.
                 expanderItem.Tag = this;

@@ -18,7 +18,16 @@ public partial class ConnectingPage : Page
 {
     public ConnectingPage()
     {
-        ZenleFen.Instance.Vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
+        var vpn = ZenleFen.Instance.Vpn;
+        vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
+        // Off screen the page follows no state, so a later change can't navigate from a page that
+        // has no navigation service; shown again, it follows the same service once more.
+        Unloaded += (sender, e) => vpn.ConnectionStateChanged -= VpnOnConnectionStateChanged;
+        Loaded += (sender, e) =>
+        {
+            vpn.ConnectionStateChanged -= VpnOnConnectionStateChanged;
+            vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
+        };
         InitializeComponent();
     }
 

@@ -129,8 +129,8 @@ namespace VelvaRix.App.Pages
             var serverId = chosen.Server.ServerId;
 
             
-            // The search walks the visual tree, so items are found only once the expanders have
-            // built their visuals; the first match ends the loop.
+            // The search walks the logical tree, so items are found as soon as the expanders are
+            // built, before they have visuals; the first match ends the loop.
             foreach (var child in spRegions.Children.OfType<DependencyObject>())
             {
                 var match = FindDescendants<ExpanderItem>(child)
@@ -146,17 +146,15 @@ namespace VelvaRix.App.Pages
         }
 
         /// <summary>
-        /// Lazily walks the visual tree depth first, yielding each T before its own descendants;
+        /// Lazily walks the logical tree depth first, yielding each T before its own descendants;
         /// the starting node itself is never yielded.
         /// </summary>
         private static IEnumerable<T> FindDescendants<T>(DependencyObject d) where T : DependencyObject
         {
             if (d == null) yield break;
 
-            int count = VisualTreeHelper.GetChildrenCount(d);
-            for (int i = 0; i < count; i++)
+            foreach (var child in LogicalTreeHelper.GetChildren(d).OfType<DependencyObject>())
             {
-                var child = VisualTreeHelper.GetChild(d, i);
                 if (child is T t) yield return t;
 
                 foreach (var x in FindDescendants<T>(child))
@@ -269,8 +267,14 @@ namespace VelvaRix.App.Pages
                 var serverPassword = ZenleFen.Instance.SelectedServer.Server.ServerPassword ?? string.Empty;
                 var vpnProtocol = ZenleFen.Instance.SelectProtocol;
                 // The config file is found by comparing each FileModel entry's numeric Id, as
-                // text, with the server's string id; e.g. Id 12 matches ServerId "12".
-                var vpnfile = ZenleFen.Instance.FileModel.List.FirstOrDefault(a => a.Id.ToString() == serverId).File;
+                // text, with the server's string id; e.g. Id 12 matches ServerId "12". A server
+                // with no file can't be connected, so another one has to be chosen.
+                var vpnfile = ZenleFen.Instance.FileModel.List.FirstOrDefault(a => a.Id.ToString() == serverId)?.File;
+                if (vpnfile == null)
+                {
+                    Tools.MessageBox("سرور خود را انتخاب نماید");
+                    return;
+                }
 
                 var username = serverUsername == "" ? ZenleFen.Instance.UserName : serverUsername;
                 var password = serverPassword == "" ? ZenleFen.Instance.Password : serverPassword;
