@@ -69,7 +69,7 @@ namespace VelvaRix.App.Helpers
                         logMessage = message?.ToString();
                     }
 
-                    File.AppendAllText("log.txt", $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - {logMessage}\n");
+                    File.AppendAllText(_logFilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - {logMessage}\n");
 
                 }
             }
@@ -107,6 +107,15 @@ namespace VelvaRix.App.Helpers
             });
         }
 
+        /// <summary>
+        /// Holds the one handler EnableHeader has put on btnHU, replaced on every navigation; a
+        /// class of its own, so that Tools' other helpers load without WPF.
+        /// </summary>
+        private static class HeaderButton
+        {
+            public static System.Windows.RoutedEventHandler Click;
+        }
+
         public static void EnableHeader()
         {
             if (System.Windows.Application.Current.MainWindow is null)
@@ -121,7 +130,8 @@ namespace VelvaRix.App.Helpers
             {
                 var btn = System.Windows.Application.Current.MainWindow.FindName("btnHU") as ccButton;
                 btn.Icon = new BitmapImage(new Uri("pack://application:,,,/Resources/Images/icons8_reply_arrow_500px_1.png"));
-                btn.Click += (object sender, System.Windows.RoutedEventArgs args) =>
+                btn.Click -= HeaderButton.Click;
+                btn.Click += HeaderButton.Click = (object sender, System.Windows.RoutedEventArgs args) =>
                 {
                     if (ZenleFen.Instance.IsConnect)
                         frame.NavigationService.Navigate(ZenleFen.ConnectedPage);
@@ -133,7 +143,8 @@ namespace VelvaRix.App.Helpers
             {
                 var btn = System.Windows.Application.Current.MainWindow.FindName("btnHU") as ccButton;
                 btn.Icon = new BitmapImage(new Uri("pack://application:,,,/Resources/Images/account-icon.png"));
-                btn.Click += (object sender, System.Windows.RoutedEventArgs args) =>
+                btn.Click -= HeaderButton.Click;
+                btn.Click += HeaderButton.Click = (object sender, System.Windows.RoutedEventArgs args) =>
                 {
                     frame.NavigationService.Navigate(new UserPage());
                 };
@@ -219,10 +230,12 @@ namespace VelvaRix.App.Helpers
         public static string GetCpuId()
         {
             string cpuId = string.Empty;
-            ManagementObjectSearcher mos = new ManagementObjectSearcher("select ProcessorId from Win32_Processor");
-            foreach (ManagementObject mo in mos.Get())
+            using (ManagementObjectSearcher mos = new ManagementObjectSearcher("select ProcessorId from Win32_Processor"))
+            using (ManagementObjectCollection results = mos.Get())
+            foreach (ManagementObject mo in results)
             {
                 cpuId = mo["ProcessorId"].ToString();
+                mo.Dispose();
             }
             return cpuId;
         }
@@ -245,7 +258,7 @@ namespace VelvaRix.App.Helpers
 
         public static void RunCommand(string fileName, string arguments)
         {
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -300,6 +313,7 @@ namespace VelvaRix.App.Helpers
 
             var path = getDriverPath();
             Tools.Log("DRIVER PATH: " + path);
+            if (path == null) return;
             var tapinstallPath = Path.Combine(path, "tapinstall.exe");
 
             if (GetFirstTime() || force)
@@ -308,7 +322,7 @@ namespace VelvaRix.App.Helpers
                 Tools.MessageBox("درایور مورد نیاز نصب نیست\nبرای نصب ابتدا این پیغام رو بسته، چند ثانیه صبر کنید، درصورت ظاهر شدن پیغام جدید گزینه install را بزنید");
                 string infPath = Path.Combine(path, "OemVista.inf");
 
-                Process process = new Process
+                using Process process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
