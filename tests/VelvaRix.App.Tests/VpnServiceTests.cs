@@ -129,7 +129,7 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
         {
             var (vpn, connecting, connected) = ConnectRas(protocol);
 
-            Assert.True(await Within(connecting, 5000) && connecting.Result, $"attempt {attempt + 1} did not connect");
+            Assert.True(await Within(connecting, 5000) && await connecting, $"attempt {attempt + 1} did not connect");
             Assert.True(connected.IsCompleted);
             Assert.Equal("nl2.vpn.example", vpn.ServerIp);
             Assert.Equal("velvarix-psk", vpn.PreSharedKey);
@@ -146,7 +146,7 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
         Assert.False(await Within(connected, 1500));
         Assert.False(await connecting);
         var (next, nextConnecting, _) = ConnectRas("l2tp");
-        Assert.True(await Within(nextConnecting, 5000) && nextConnecting.Result);
+        Assert.True(await Within(nextConnecting, 5000) && await nextConnecting);
         next.Disconnect();
     }
 
@@ -171,6 +171,6 @@ public class VpnServiceTests : IClassFixture<LocalPanel>
         var request = api.GetAsync<ServerResponse>("GETAPPDETAILS&os=windows");
 
         Assert.True(await Within(request, 30000), "the request was still retrying after 30 s");
-        Assert.False(request.Result.IsSuccess);
+        Assert.False((await request).IsSuccess);
     }
 }
