@@ -113,12 +113,7 @@ namespace VelvaRix.App.Service
 
                 ProcessId = _openvpnProcess.Id;
 
-                // Waits until OpenVPN reports the connection, or ends and all its output is read.
-                await Task.Run(() =>
-                {
-                    while (!IsConnect && !_openvpnProcess.WaitForExit(500)) { }
-                    if (!IsConnect) _openvpnProcess.WaitForExit();
-                });
+                await WaitForConnectOrExit(_openvpnProcess);
 
 
             }

@@ -87,6 +87,18 @@ namespace VelvaRix.App.Services
 
         public event EventHandler<ConnectionStateChangedEventArgs> ConnectionStateChanged;
 
+        /// <summary>
+        /// Waits until the core reports the connection, or ends and all its output is read.
+        /// </summary>
+        protected Task WaitForConnectOrExit(Process core)
+        {
+            return Task.Run(() =>
+            {
+                while (!IsConnect && !core.WaitForExit(500)) { }
+                if (!IsConnect) core.WaitForExit();
+            });
+        }
+
         void Close()
         {
             try

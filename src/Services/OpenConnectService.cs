@@ -120,12 +120,7 @@ namespace VelvaRix.App.Services
                 
                 ProcessId = OpenConnectProcess.Id;
 
-                // Waits until OpenConnect reports the tunnel, or ends and all its output is read.
-                await Task.Run(() =>
-                {
-                    while (!IsConnect && !OpenConnectProcess.WaitForExit(500)) { }
-                    if (!IsConnect) OpenConnectProcess.WaitForExit();
-                });
+                await WaitForConnectOrExit(OpenConnectProcess);
                 
                 return IsConnect;
             }
