@@ -190,7 +190,7 @@ namespace VelvaRix.App.Helpers
                     string password = EncryptionHelper.Decrypt(encryptedPassword);
                     return new UserAndPassword
                     {
-                        Passsowrd = password,
+                        Password = password,
                         UserName = username
                     };
                 }

@@ -382,5 +382,5 @@ public class FreeServer
 public class UserAndPassword
 {
     public string UserName { get; set; }
-    public string Passsowrd { get; set; }
+    public string Password { get; set; }
 }

@@ -57,7 +57,7 @@ public partial class LoginPage : INotifyPropertyChanged
         var ps = Tools.GetPasswordFromRegistry();
         if (ps != null)
         {
-            txtPassword.Text = ps.Passsowrd;
+            txtPassword.Text = ps.Password;
             txtUserName.Text = ps.UserName;
         }
 

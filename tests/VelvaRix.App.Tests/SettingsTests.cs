@@ -46,6 +46,6 @@ public class SettingsTests
         var saved = Tools.GetPasswordFromRegistry();
 
         Assert.Equal("ali", saved.UserName);
-        Assert.Equal("s3cret", saved.Passsowrd);
+        Assert.Equal("s3cret", saved.Password);
     }
 }
