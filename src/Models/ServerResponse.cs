@@ -168,7 +168,7 @@ public class ServerResponse
     public string FreeAccount { get; set; }
 
     [JsonProperty("server_guid")]
-    public string ServerGuidance { get; set; }
+    public string ServerGuid { get; set; }
 
     /// <summary>
     /// These fields hold decrypted values, and only the matching property setters assign them.
