@@ -16,7 +16,7 @@ namespace VelvaRix.App.Helpers
 	public class ZenleFen : System.ComponentModel.INotifyPropertyChanged
 	{
 		private readonly ApiService _apiService = new ApiService();
-		private static readonly Lazy<ConnectedPage> _connectingPage = new Lazy<ConnectedPage>(() => new ConnectedPage());
+		private static readonly Lazy<ConnectedPage> _connectedPage = new Lazy<ConnectedPage>(() => new ConnectedPage());
 		public Frame MainFrame { get; set; }
 		private BaseVpnService _vpn;
 
@@ -32,7 +32,7 @@ namespace VelvaRix.App.Helpers
 		}
 		public static ZenleFen Instance => _instance.Value;
 
-		public static ConnectedPage ConnectedPage => _connectingPage.Value;
+		public static ConnectedPage ConnectedPage => _connectedPage.Value;
 		private static readonly Lazy<ZenleFen> _instance = new Lazy<ZenleFen>(() => new ZenleFen());
 		public ServerResponse ServerResponse { get; set; }
 		public FilesViewModel FileModel { get; set; }
