@@ -259,7 +259,7 @@ namespace VelvaRix.App.Pages
             if (ZenleFen.Instance.ReadyToConnect())
             {
                 var serverId = ZenleFen.Instance.SelectedServer.Server.ServerId;
-                var serverUserName = ZenleFen.Instance.SelectedServer.Server.ServerName;
+                var serverName = ZenleFen.Instance.SelectedServer.Server.ServerName;
                 // Null server credentials become empty so the checks below fall back to the
                 // account's credentials; e.g. a server with no username connects with
                 // ZenleFen.UserName.
@@ -291,28 +291,28 @@ namespace VelvaRix.App.Pages
                     case "openvpn":
                         vpn = new OpenVpnService();
                         vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
-                        vpn.Connect(vpnfile, username, password, serverUserName, vpnProtocol);
+                        vpn.Connect(vpnfile, username, password, serverName, vpnProtocol);
                         break;
                     case "cisco":
                         vpn = new OpenConnectService();
                         vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
-                        vpn.Connect(vpnfile, username, password, serverUserName, vpnProtocol);
+                        vpn.Connect(vpnfile, username, password, serverName, vpnProtocol);
                         break;
                     case "v2ray":
                         vpn = new V2rayService();
                         vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
-                        vpn.Connect(vpnfile, username, password, serverUserName, vpnProtocol);
+                        vpn.Connect(vpnfile, username, password, serverName, vpnProtocol);
                         break;
                     case "ikev2":
                         vpn = new PptpL2tpService();
                         vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
-                        vpn.Connect(vpnfile, username, password, serverUserName, vpnProtocol);
+                        vpn.Connect(vpnfile, username, password, serverName, vpnProtocol);
                         break;
                     case "pptp":
                     case "l2tp":
                         vpn = new PptpL2tpService();
                         vpn.ConnectionStateChanged += VpnOnConnectionStateChanged;
-                        vpn.Connect(vpnfile, username, password, serverUserName, vpnProtocol);
+                        vpn.Connect(vpnfile, username, password, serverName, vpnProtocol);
                         break;
                 }
 
