@@ -206,15 +206,15 @@ public partial class LoginPage : INotifyPropertyChanged
                 return;
             }
 
-            var resultRemove = await _service.GetAsync<RemoveDeviceViewModel>("DEVICELIST", parameters);
+            var resultDeviceList = await _service.GetAsync<RemoveDeviceViewModel>("DEVICELIST", parameters);
             // Devices is one string separated by "&&", and empty entries are dropped, so "a&&&&b"
             // gives [a, b].
-            var divs = resultRemove.Response.Devices
+            var devices = resultDeviceList.Response.Devices
                 .Split(["&&"], StringSplitOptions.RemoveEmptyEntries).ToList();
 
 
             // A device already on the list passes as long as RemainDevice is not negative.
-            if (divs.Any(a => a == Tools.CurrentId(parameters["user"])) && resultRemove.Response.RemainDevice >= 0)
+            if (devices.Any(a => a == Tools.CurrentId(parameters["user"])) && resultDeviceList.Response.RemainDevice >= 0)
             {
                 next = true;
             }
@@ -225,7 +225,7 @@ public partial class LoginPage : INotifyPropertyChanged
 
                 // The NEWDEVICE parameters are a copy with "device" added; resultAdd is not
                 // checked. The return still runs finally, which navigates because next is true.
-                if (resultRemove.Response.RemainDevice > 0)
+                if (resultDeviceList.Response.RemainDevice > 0)
                 {
                     var resultAdd = await _service.GetAsync<ResultAddDeviceViewModel>("NEWDEVICE", new Dictionary<string, string>(parameters){{"device",Tools.CurrentId(parameters["user"])}});
                     next = true;
@@ -235,12 +235,12 @@ public partial class LoginPage : INotifyPropertyChanged
                 Tools.MessageBox("تعداد اکانت ها به حد نصاب رسیده است");
                 next = false;
 
-                var device = new RemoveDeviceWindow(divs, txtUserName.Text.Trim());
-                device.Parameters = parameters;
-                device.ShowDialog();
+                var removeDeviceWindow = new RemoveDeviceWindow(devices, txtUserName.Text.Trim());
+                removeDeviceWindow.Parameters = parameters;
+                removeDeviceWindow.ShowDialog();
                 // The dialog's Next decides whether login continues after the user removes a
                 // device.
-                next = device.Next;
+                next = removeDeviceWindow.Next;
                 if (next == false)
                 {
                     Tools.MessageBox("مجدد تلاش کنید");
