@@ -85,12 +85,12 @@ public class ccExpander : Expander
         try
         {
 
-            var server = FormatCountryName(servers.Key);
+            var country = FormatCountryName(servers.Key);
             // The all-caps key "USA" comes out of FormatCountryName as "Usa", and its flag file
             // uses the full name instead.
-            if (server == "Usa")
+            if (country == "Usa")
             {
-                server = "United-States-of-America";
+                country = "United-States-of-America";
             }
             // Example: the key "united kingdom" becomes "United-Kingdom", giving
             // flag-of-United-Kingdom.png.
@@ -99,7 +99,7 @@ public class ccExpander : Expander
                 IsChecked = false
         };
             // A country with no flag keeps its group and servers, shown without the flag.
-            try { header.CountryImage = new BitmapImage(new Uri($"pack://application:,,,/Resources/countries/flag-of-{server}.png")); }
+            try { header.CountryImage = new BitmapImage(new Uri($"pack://application:,,,/Resources/countries/flag-of-{country}.png")); }
             catch (System.IO.IOException) { }
 
             // The header text keeps the raw key; the formatted name is used only for the image
