@@ -181,11 +181,11 @@ namespace VelvaRix.App.Services
         public static void kill()
         {
             System.Threading.Tasks.Task.Run(() => {
-                killAsync();            
+                killNow();            
             });
 
         }
-        public static void killAsync()
+        public static void killNow()
         {
             Console.WriteLine("=== Disconnecting VPN ===");
 
