@@ -42,7 +42,7 @@ namespace VelvaRix.App.Service
 
                 string command = System.IO.Path.Combine(Tools.AppDirectory, @"Assest\OpenVpn\openvpn.exe");
 
-                Process _openvpnProcess = new Process
+                Process openVpnProcess = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -57,11 +57,11 @@ namespace VelvaRix.App.Service
                 };
 
                 Tools.Log("OPENVPN START");
-                Tools.Log("Executable: " + _openvpnProcess.StartInfo.FileName);
-                Tools.Log("Arguments: " + _openvpnProcess.StartInfo.Arguments);
+                Tools.Log("Executable: " + openVpnProcess.StartInfo.FileName);
+                Tools.Log("Arguments: " + openVpnProcess.StartInfo.Arguments);
 
 
-                _openvpnProcess.OutputDataReceived += (sender, eventArgs) =>
+                openVpnProcess.OutputDataReceived += (sender, eventArgs) =>
                 {
                     if (!string.IsNullOrEmpty(eventArgs.Data))
                     {
@@ -95,7 +95,7 @@ namespace VelvaRix.App.Service
                         };
                     }
                 };
-                _openvpnProcess.ErrorDataReceived += (sender, args) =>
+                openVpnProcess.ErrorDataReceived += (sender, args) =>
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -105,15 +105,15 @@ namespace VelvaRix.App.Service
                         }
                     });
                 };
-                _openvpnProcess.Start();
+                openVpnProcess.Start();
 
-                _openvpnProcess.BeginOutputReadLine();
+                openVpnProcess.BeginOutputReadLine();
 
-                _openvpnProcess.BeginErrorReadLine();
+                openVpnProcess.BeginErrorReadLine();
 
-                ProcessId = _openvpnProcess.Id;
+                ProcessId = openVpnProcess.Id;
 
-                await WaitForConnectOrExit(_openvpnProcess);
+                await WaitForConnectOrExit(openVpnProcess);
 
 
             }
