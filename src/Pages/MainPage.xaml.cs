@@ -59,7 +59,7 @@ namespace VelvaRix.App.Pages
             spServices.Children.Clear();
             foreach (var a in lstProtocols)
             {
-                RadioButton nRd = new RadioButton();
+                RadioButton nRd;
                 // V2ray gets a longer display label instead of its plain name; RdOnChecked maps
                 // that exact label back to "V2ray", so both strings must change together.
                 if (a.ToLower() == "v2ray")

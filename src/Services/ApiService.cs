@@ -45,9 +45,7 @@ namespace VelvaRix.App.Services
         }
         string GetUrl(string query,string action)
         {
-             var url = query != "" ? $@"{baseUrl}?APIKEY={privateKey}&ACTION={action}&{query}" : $@"{baseUrl}?APIKEY={privateKey}&ACTION={action}";
-
-            return url;
+            return query != "" ? $@"{baseUrl}?APIKEY={privateKey}&ACTION={action}&{query}" : $@"{baseUrl}?APIKEY={privateKey}&ACTION={action}";
         }
         public async Task<ResponseModel<T>> GetAsync<T>(string action, Dictionary<string, string> parameters = null) where T : class
         {

@@ -170,8 +170,7 @@ public class V2rayService : BaseVpnService
                     }
                 });
                 stopwatch.Stop();
-                var duration = (int)stopwatch.Elapsed.TotalMilliseconds;
-                responseTimes[i] = duration;
+                responseTimes[i] = (int)stopwatch.Elapsed.TotalMilliseconds;
                 await Task.Delay(10);
             }
 
