@@ -121,7 +121,7 @@ namespace VelvaRix.App.Helpers
 		}
 		public List<ccExpander> InitializeServers(string protocol)
 		{
-			List<ccExpander> stackPanels = new List<ccExpander>();
+			List<ccExpander> expanders = new List<ccExpander>();
 			var groupedServers = ServerResponse.FreeServers
 			.Where(a => a.Protocols.ToLower().Contains(protocol.ToLower()))
 				.GroupBy(a => a.ServerImageName)
@@ -132,10 +132,10 @@ namespace VelvaRix.App.Helpers
 
 				expander.SelectServerClick += SelectServerForConnect_Click;
 
-				stackPanels.Add(expander);
+				expanders.Add(expander);
 			}
 
-			return stackPanels;
+			return expanders;
 		}
 
 		public List<string> InitializeProtocols()
