@@ -443,9 +443,9 @@ namespace VelvaRix.App.Helpers
 
         public static string getDriverPath()
         {
-            var getPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assest", "Drivers");
-            var x64_86x = Environment.Is64BitOperatingSystem ? Directory.Exists(Path.Combine(getPath, "64x")) ? "64x" : "64" : Directory.Exists(Path.Combine(getPath, "86x")) ? "86x" : "32";
-            var path = Path.Combine(getPath, x64_86x);
+            var driversPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assest", "Drivers");
+            var x64_86x = Environment.Is64BitOperatingSystem ? Directory.Exists(Path.Combine(driversPath, "64x")) ? "64x" : "64" : Directory.Exists(Path.Combine(driversPath, "86x")) ? "86x" : "32";
+            var path = Path.Combine(driversPath, x64_86x);
             if (!Directory.Exists(path))
             {
                 Log("Driver path does not exist: " + path);
